@@ -115,7 +115,7 @@ public partial class MainWindow : Window
     {
         try 
         { 
-            await RelayStore.SyncNow(); 
+            await RelayStore.SyncAsync(); 
         } 
         catch (Exception exception) 
         { 

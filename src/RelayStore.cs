@@ -58,7 +58,7 @@ public static class RelayStore
         Directory.CreateDirectory(Folder);
         try { Items = JsonSerializer.Deserialize<List<RelayItem>>(File.ReadAllText(InboxPath), JsonOptions) ?? []; }
         catch { Items = []; }
-        Config = LoadConfig();
+        Config = LoadConfig() ?? DiscoverRemovableConfig();
         try { generation = JsonSerializer.Deserialize<long>(File.ReadAllText(GenerationPath)); }
         catch { }
         try
