@@ -181,8 +181,7 @@ public sealed class RelayService : IAsyncDisposable
                 case "relay_ack":
                     var acked = inbox.Items.FirstOrDefault(i => IdOf(i) == (Guid?)body["p_id"]);
                     if (acked is null) return Refuse("No such item.", 404);
-                    var receivedBy = acked["receivedBy"] as JsonArray ?? [];
-                    acked["receivedBy"] = receivedBy;
+                    var receivedBy = acked["receivedBy"]!.AsArray();
                     if (!receivedBy.Any(d => (string?)d == (string?)body["p_device"])) receivedBy.Add((string?)body["p_device"]);
                     inbox.Touch();
                     return Results.Json(true);
