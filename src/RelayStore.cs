@@ -93,6 +93,8 @@ public static class RelayStore
         {
             var imported = JsonSerializer.Deserialize<RelayConfig>(File.ReadAllText(path), JsonOptions);
             if (!IsValid(imported)) return false;
+            // A new token is not registered yet, so EnsureService must create it on the next call.
+            if (Config.token != imported!.token) File.Delete(RegistrationPath);
             Config = imported;
             SaveConfig(imported!);
             return true;
@@ -432,7 +434,8 @@ public static class RelayStore
     }
 
     /// <summary>
-    /// Deleting the registration file makes EnsureService register the new token on the next call.
+    /// Keeps the server address and key. Deleting the registration file makes EnsureService register
+    /// the new token on the next call.
     /// </summary>
     private static void FreshLocal()
     {
@@ -440,8 +443,8 @@ public static class RelayStore
             if (File.Exists(path)) File.Delete(path);
         Config = new RelayConfig
         {
-            url = "https://your-project-ref.supabase.co",
-            publishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY",
+            url = Config.url,
+            publishableKey = Config.publishableKey,
             token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant()
         };
         SaveConfig(Config);

@@ -64,11 +64,9 @@ public sealed class RelayStoreTests
     {
         var phone = await FreshPaired();
         byte[] image = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3];
-        await Synced(() =>
-        {
-            RelayStore.Add("hello", null);
-            RelayStore.Add(null, image);
-        });
+        // One pass each: a pass started by the first Add may already have listed its uploads.
+        await Synced(() => RelayStore.Add("hello", null));
+        await Synced(() => RelayStore.Add(null, image));
 
         Assert.Equal(2, RelayStore.Items.Count);
         Assert.All(RelayStore.Items, item => Assert.True(item.uploaded));
@@ -190,10 +188,14 @@ public sealed class RelayStoreTests
     }
 
     [Fact]
-    public async Task UnknownTokenNeedsPairingAndAWrongCodeIsRefused()
+    public async Task DisconnectedDeviceNeedsPairingAndAWrongCodeIsRefused()
     {
         await Fresh();
+        // The imported token is registered on first use, so the phone can join its inbox.
         Assert.True(RelayStore.ImportConfig(WriteConnection("https://other-ref.supabase.co/", new string('k', 30), new string('f', 64))));
+        var phone = await OtherDevice.Create();
+        await phone.Join();
+        await phone.Call("disconnect", new { p_id = (await RelayStore.Devices()).Single(d => d.current).id });
         var unauthorized = await Assert.ThrowsAsync<HttpRequestException>(RelayStore.SyncAsync);
         Assert.Equal(HttpStatusCode.Unauthorized, unauthorized.StatusCode);
         Assert.True(RelayStore.NeedsPairing);
@@ -202,6 +204,7 @@ public sealed class RelayStoreTests
         Assert.Equal("This pairing code is unknown or has expired.", refused.Message);
         Assert.False(RelayStore.NeedsPairing);
         Assert.NotEqual(new string('f', 64), RelayStore.Config.token);
+        Assert.Equal("https://other-ref.supabase.co/", RelayStore.Config.url);
     }
 
     [Fact]
