@@ -2,15 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using System.Net.Http;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Relay.Windows;
 namespace Relay.Windows;
 public partial class QuickSendControl:UserControl{private byte[]? attachedImage;public event Action? InboxRequested,Sent;public bool IsEditing{get;private set;}private string DraftPath=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Relay Public",DraftFile);private readonly DispatcherTimer draftTimer=new(){Interval=TimeSpan.FromMilliseconds(400)};private bool expanded,loading;public string DraftFile{get;set;}="app-draft.json";public QuickSendControl(){InitializeComponent();draftTimer.Tick+=(_,_)=>{draftTimer.Stop();SaveDraft();};Loaded+=(_,_)=>{LoadDraft();Render();};RelayStore.Changed+=StoreChanged;RelayActivityStore.Shared.Changed+=StoreChanged;Unloaded+=(_,_)=>{draftTimer.Stop();SaveDraft();};AddUtilityMenu(WeatherButton,"Weather","weather");AddUtilityMenu(RobloxButton,"Roblox mouse fix","roblox");}
 /// <summary>

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Relay.Windows;
 namespace Relay.Windows;
 /// <summary>
 /// A separate draft file keeps this composer from overwriting the default one.

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Relay.Windows;
 
 public sealed class RelayItem
