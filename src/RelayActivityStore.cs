@@ -29,7 +29,7 @@ public sealed class RelayActivityStore
             if (!string.IsNullOrWhiteSpace(item.Status)) { if (await Shell(item.Status) == 0) Active.Add(item.Id); else Active.Remove(item.Id); }
             // An active item with a Stop command is stopped; anything else is started.
             var stopping = Active.Contains(item.Id) && !string.IsNullOrWhiteSpace(item.Stop);
-            if (await Shell(stopping ? item.Stop! : item.Start) != 0) throw new IOException("Command exited with an error.");
+            if (await Shell(stopping ? item.Stop : item.Start) != 0) throw new IOException("Command exited with an error.");
             if (stopping) Active.Remove(item.Id);
             else if (!string.IsNullOrWhiteSpace(item.Stop)) Active.Add(item.Id);
         }

@@ -80,7 +80,7 @@ public static class RelayStore
                 token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant()
             };
         }
-        if (Config is not null) SaveConfig(Config);
+        SaveConfig(Config);
         Changed?.Invoke();
     }
 
