@@ -40,9 +40,9 @@ public static class RelayStore
     /// Revision the server reported when every manifest page of the last full pass agreed. It is
     /// sent as p_known_revision, and null asks for a full manifest.
     /// </summary>
-    private static string syncedRevision;
+    private static string? syncedRevision;
     private static long generation;
-    public static event Action Changed;
+    public static event Action? Changed;
     public static List<RelayItem> Items { get; private set; } = [];
     public static bool NeedsPairing { get; private set; }
     public static RelayConfig Config { get; private set; }
