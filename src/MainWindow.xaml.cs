@@ -171,10 +171,10 @@ public partial class MainWindow : Window
             // Undecodable images are dropped silently. DecodePixelWidth caps memory, OnLoad lets
             // the stream go, and Freeze makes the bitmap immutable.
             if (item.image != null)
-                try { var bytes = Convert.FromBase64String(item.image); var image = new BitmapImage(); image.BeginInit(); image.StreamSource = new MemoryStream(bytes); image.DecodePixelWidth = 480; image.CacheOption = BitmapCacheOption.OnLoad; image.EndInit(); image.Freeze(); stack.Children.Add(new System.Windows.Controls.Image { Source = image, MaxHeight = 240, MaxWidth = 460, Stretch = System.Windows.Media.Stretch.Uniform, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 10) }); } catch { }
+                try { var bytes = Convert.FromBase64String(item.image); var image = new BitmapImage(); image.BeginInit(); image.StreamSource = new MemoryStream(bytes); image.DecodePixelWidth = 480; image.CacheOption = BitmapCacheOption.OnLoad; image.EndInit(); image.Freeze(); stack.Children.Add(new Image { Source = image, MaxHeight = 240, MaxWidth = 460, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 10) }); } catch { }
             if (!string.IsNullOrEmpty(item.text))
                 stack.Children.Add(MakeText(item.text));
-            var copy = new Button { Content = "COPY", HorizontalAlignment = System.Windows.HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(10, 5, 10, 5) };
+            var copy = new Button { Content = "COPY", HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(10, 5, 10, 5) };
             copy.Click += (_, _) => CopyItem(item);
             stack.Children.Add(copy);
             border.Child = stack;

@@ -24,7 +24,7 @@ public void FocusEditor(){MessageInput.Focus();Keyboard.Focus(MessageInput);}pub
 /// <summary>
 /// Each change restarts the 400 ms timer, so the save happens 400 ms after the last keystroke.
 /// </summary>
-private void Draft_Changed(object sender,System.Windows.Controls.TextChangedEventArgs e){if(loading)return;draftTimer.Stop();draftTimer.Start();}
+private void Draft_Changed(object sender,TextChangedEventArgs e){if(loading)return;draftTimer.Stop();draftTimer.Start();}
 /// <summary>
 /// Integer division, so 250,000 bytes shows as "244 KB".
 /// </summary>
@@ -33,7 +33,7 @@ void UpdateImageLabel()=>ImageLabel.Text=attachedImage==null?"Ctrl+V paste · En
 /// Images are re-encoded as PNG. If the clipboard holds both an image and text, both are taken, and
 /// the text replaces the whole message.
 /// </summary>
-void Paste_Click(object sender,RoutedEventArgs e){try{if(System.Windows.Clipboard.ContainsImage()){var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(System.Windows.Clipboard.GetImage()));using var stream=new MemoryStream();encoder.Save(stream);attachedImage=stream.ToArray();}if(System.Windows.Clipboard.ContainsText())MessageInput.Text=System.Windows.Clipboard.GetText();UpdateImageLabel();SaveDraft();FocusEditor();}catch(Exception error){ErrorText.Text=error.Message;}}
+void Paste_Click(object sender,RoutedEventArgs e){try{if(Clipboard.ContainsImage()){var encoder=new PngBitmapEncoder();encoder.Frames.Add(BitmapFrame.Create(Clipboard.GetImage()));using var stream=new MemoryStream();encoder.Save(stream);attachedImage=stream.ToArray();}if(Clipboard.ContainsText())MessageInput.Text=Clipboard.GetText();UpdateImageLabel();SaveDraft();FocusEditor();}catch(Exception error){ErrorText.Text=error.Message;}}
 /// <summary>
 /// IsEditing keeps the hosting window from dismissing itself while the modal dialog takes focus.
 /// </summary>
@@ -46,7 +46,7 @@ void Send_Click(object sender,RoutedEventArgs e){if(string.IsNullOrWhiteSpace(Me
 /// <summary>
 /// Ctrl is not masked, so Ctrl+Enter also sends. Alt+Enter and Shift+Enter go to the text box.
 /// </summary>
-void Message_KeyDown(object sender,System.Windows.Input.KeyEventArgs e){if(e.Key==Key.Enter&&(Keyboard.Modifiers&(ModifierKeys.Alt|ModifierKeys.Shift))==ModifierKeys.None){e.Handled=true;Send_Click(sender,e);}}
+void Message_KeyDown(object sender,KeyEventArgs e){if(e.Key==Key.Enter&&(Keyboard.Modifiers&(ModifierKeys.Alt|ModifierKeys.Shift))==ModifierKeys.None){e.Handled=true;Send_Click(sender,e);}}
 void Inbox_Click(object sender,RoutedEventArgs e)=>InboxRequested?.Invoke();
 /// <summary>
 /// The toggle is applied before syncing. If the sync fails, the new state stays and is shown as
@@ -60,7 +60,7 @@ void Roblox_Click(object sender,RoutedEventArgs e)=>RunUtility("Roblox mouse fix
 /// of running.
 /// </summary>
 void RunUtility(string name,string key){var found=RelayActivityStore.Shared.Items.FirstOrDefault(a=>a.Utility==key);if(found==null)EditActivity(new RelayActivity{Name=name,Utility=key});else RunActivity(found);}
-private void AddUtilityMenu(System.Windows.Controls.Button button,string name,string key){var menu=new ContextMenu();var item=new MenuItem{Header="Configure "+name};item.Click+=(_,_)=>EditActivity(RelayActivityStore.Shared.Items.FirstOrDefault(d=>d.Utility==key)??new RelayActivity{Name=name,Utility=key});menu.Items.Add(item);button.ContextMenu=menu;}
+private void AddUtilityMenu(Button button,string name,string key){var menu=new ContextMenu();var item=new MenuItem{Header="Configure "+name};item.Click+=(_,_)=>EditActivity(RelayActivityStore.Shared.Items.FirstOrDefault(d=>d.Utility==key)??new RelayActivity{Name=name,Utility=key});menu.Items.Add(item);button.ContextMenu=menu;}
 /// <summary>
 /// An activity with no Start command opens the editor instead.
 /// </summary>

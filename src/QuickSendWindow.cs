@@ -7,7 +7,7 @@ namespace Relay.Windows;
 /// <summary>
 /// A separate draft file keeps this composer from overwriting the default one.
 /// </summary>
-public sealed class QuickSendWindow:System.Windows.Window{private readonly QuickSendControl composer=new(){DraftFile="quick-draft.json"};private readonly DispatcherTimer idle=new(){Interval=TimeSpan.FromMilliseconds(200)};private DateTime outsideSince=DateTime.UtcNow;public event Action? InboxRequested;
+public sealed class QuickSendWindow:Window{private readonly QuickSendControl composer=new(){DraftFile="quick-draft.json"};private readonly DispatcherTimer idle=new(){Interval=TimeSpan.FromMilliseconds(200)};private DateTime outsideSince=DateTime.UtcNow;public event Action? InboxRequested;
 [System.Runtime.InteropServices.DllImport("user32.dll")]private static extern bool GetCursorPos(out NativePoint point);
 private struct NativePoint{public int X;public int Y;}
 /// <summary>
